@@ -224,8 +224,8 @@ public class RvtMetadataReader
     }
 
     /// <summary>
-    /// Keeps printable ASCII plus tab, CR and LF, then collapses every whitespace run into one
-    /// space. The result has no line breaks at all.
+    /// Keeps printable ASCII plus tab, CR and LF, then collapses each run of spaces and tabs into
+    /// one space. Line breaks stay, so each field value ends at its line.
     /// </summary>
     private static string CleanText(string text)
     {
@@ -233,7 +233,7 @@ public class RvtMetadataReader
         var cleaned = new string(text.Where(c => c >= 32 && c <= 126 || c == '\n' || c == '\r' || c == '\t').ToArray());
         
         // Normalize multiple spaces
-        cleaned = Regex.Replace(cleaned, @"\s+", " ");
+        cleaned = Regex.Replace(cleaned, @"[ \t]+", " ");
         
         return cleaned;
     }

@@ -67,7 +67,7 @@ public class RvtMetadataReaderTests : IDisposable
     }
 
     [Fact]
-    public void DetailedReportShowsSizeAndHeaderFields()
+    public void DetailedReportShowsSizeAndHeaderFieldsEachOnItsOwnLine()
     {
         var path = MakeFile(Fields);
 
@@ -79,6 +79,8 @@ public class RvtMetadataReaderTests : IDisposable
         Assert.Equal("Location: Header", lines[4]);
         Assert.Equal("Revit Version: 2024", lines[5]);
         Assert.Equal("Build: 20230308_1635(x64)", lines[6]);
+        Assert.Equal("Worksharing: Not enabled", lines[7]);
+        Assert.Contains("Author: Autodesk Revit", lines);
     }
 
     [Fact]
