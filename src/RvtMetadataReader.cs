@@ -139,7 +139,7 @@ public class RvtMetadataReader
         {
             using (var stream = File.OpenRead(filePath))
             {
-                var buffer = new byte[Math.Min(HEADER_SEARCH_SIZE, (int)stream.Length)];
+                var buffer = new byte[(int)Math.Min(HEADER_SEARCH_SIZE, stream.Length)];
                 stream.Read(buffer, 0, buffer.Length);
 
                 // Direct binary search for Revit info in header

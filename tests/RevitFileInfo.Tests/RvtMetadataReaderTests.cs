@@ -139,6 +139,19 @@ public class RvtMetadataReaderTests : IDisposable
     }
 
     [Fact]
+    public void FieldsInTheHeaderOfAFileOver2GBAreFound()
+    {
+        var path = MakeFile(Fields);
+        using (var stream = File.OpenWrite(path))
+        {
+            stream.SetLength(int.MaxValue + 5000L);
+        }
+
+        Assert.Equal("Filename: Tower.rvt\nRevit Version: 2024\nBuild: 20230308_1635(x64)",
+            RvtMetadataReader.ExtractMetadata(path));
+    }
+
+    [Fact]
     public void BuildIsCutBeforeAGluedLast()
     {
         var path = MakeFile("Format: 2025\r\nBuild: 20240307_1515(x64)LastSavePath\r\n");
